@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace MuServerInstall
+{
+    public partial class App : Application
+    {
+    }
+}
