@@ -169,6 +169,7 @@ namespace MuServerInstall
                 return;
             }
 
+            extractPath = ExtractPathTextBox.Text;
             dbName = DatabaseNameTextBox.Text;
             ipV4 = IpV4TextBox.Text;
             hardwareId = HardwareIdTextBox.Text;
@@ -196,6 +197,12 @@ namespace MuServerInstall
                 string fileName = Path.GetFileName(zipFileUrl);
                 string filePath = Path.Combine(extractPath, fileName);
 
+                // Criar a pasta de instalação antes do download
+                string baseExtractPath = extractPath;
+                if (!Directory.Exists(baseExtractPath)) {
+                    Directory.CreateDirectory(baseExtractPath);
+                }
+
                 // Download do arquivo ZIP
                 using (var client = new WebClient()) {
                     client.DownloadProgressChanged += (s, e) => {
@@ -213,11 +220,6 @@ namespace MuServerInstall
                     StatusTextBlock.Text = "Extraindo arquivos...";
                     ProgressBar.Value = 20;
                 });
-
-                string baseExtractPath = extractPath;
-                if (!Directory.Exists(baseExtractPath)) {
-                    Directory.CreateDirectory(baseExtractPath);
-                }
 
                 ZipFile.ExtractToDirectory(filePath, baseExtractPath);
 
