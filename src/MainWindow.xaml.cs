@@ -187,7 +187,6 @@ namespace MuServerInstall
 
             BackgroundWorker worker = new BackgroundWorker();
             worker.DoWork += (s, args) => { DownloadAndInstall(worker); };
-            worker.RunWorkerCompleted += (s, args) => { Dispatcher.Invoke(() => MessageBox.Show("Instalação e configuração concluída com sucesso!")); };
             worker.RunWorkerAsync();
         }
 
@@ -309,6 +308,7 @@ namespace MuServerInstall
 
                 ExecuteLabStart(folderName);
 
+                Dispatcher.Invoke(() => MessageBox.Show("Instalação e configuração concluída com sucesso!"));
                 Dispatcher.Invoke(() => {
                     Close();
                 });
