@@ -24,7 +24,7 @@ namespace MuServerInstall
         private string SqlUser;
         private string SqlPassword;
         private string serverName;
-        private string zipFileBaseUrl = "http://muservers.example/Season6/";
+        private string zipFileBaseUrl = "https://muservers.example/Season6/";
         private string zipFileUrl;
 
         public MainWindow() {
@@ -185,6 +185,9 @@ namespace MuServerInstall
                 return;
             }
 
+            // Evitar uma segunda instalação ao mesmo tempo
+            StartButton.IsEnabled = false;
+
             BackgroundWorker worker = new BackgroundWorker();
             worker.DoWork += (s, args) => { DownloadAndInstall(worker); };
             worker.RunWorkerAsync();
@@ -211,7 +214,8 @@ namespace MuServerInstall
                         });
                     };
 
-                    client.DownloadFile(zipFileUrl, filePath);
+                    // O download assíncrono é o que dispara o DownloadProgressChanged
+                    client.DownloadFileTaskAsync(zipFileUrl, filePath).GetAwaiter().GetResult();
                 }
 
                 // Extrair a pasta base do ZIP
@@ -254,6 +258,7 @@ namespace MuServerInstall
                 using (var connection = new SqlConnection(connectionStringBuilder.ConnectionString)) {
                     connection.Open();
                     var command = new SqlCommand(restoreQuery, connection);
+                    command.CommandTimeout = 0; // A restauração pode passar de 30 segundos
                     command.Parameters.AddWithValue("@dbName", dbName);
                     command.Parameters.AddWithValue("@backupPath", backupPath);
                     command.Parameters.AddWithValue("@mdfPath", mdfPath);
@@ -318,6 +323,7 @@ namespace MuServerInstall
                     StatusTextBlock.Text = "Erro durante a instalação: " + ex.Message;
                     ProgressBar.Foreground = System.Windows.Media.Brushes.Red;
                     ProgressBar.Value = 0;
+                    StartButton.IsEnabled = true;
                     MessageBox.Show("Erro: " + ex.Message);
                 });
 
@@ -341,7 +347,7 @@ namespace MuServerInstall
             using (RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(registryKeyPath)) {
                 if (registryKey != null) {
                     var version = registryKey.GetValue("Version");
-                    if (version != null && version.ToString().StartsWith("14.36")) {
+                    if (version != null && Version.TryParse(version.ToString().TrimStart('v'), out Version installed) && installed >= new Version(14, 36)) {
                         return true; // Driver já instalado
                     }
                 }
