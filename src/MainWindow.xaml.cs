@@ -299,8 +299,8 @@ namespace MuServerInstall
                     }
                     else {
                         // Avisar que sem o driver o emulador não irá funcionar
-                        var result22 = MessageBox.Show("Sem este driver, não é possível executar o emulador. Tem certeza que deseja cancelar?", "Confirmação", MessageBoxButton.YesNo, MessageBoxImage.Warning);
-                        if (result22 == MessageBoxResult.Yes) {
+                        var cancelConfirmation = MessageBox.Show("Sem este driver, não é possível executar o emulador. Tem certeza que deseja cancelar?", "Confirmação", MessageBoxButton.YesNo, MessageBoxImage.Warning);
+                        if (cancelConfirmation == MessageBoxResult.Yes) {
                             MessageBox.Show("A instalação do driver foi cancelada. O emulador pode não funcionar corretamente.");
                         }
                         else {
