@@ -200,9 +200,8 @@ namespace MuServerInstall
                 string filePath = Path.Combine(extractPath, fileName);
 
                 // Criar a pasta de instalação antes do download
-                string baseExtractPath = extractPath;
-                if (!Directory.Exists(baseExtractPath)) {
-                    Directory.CreateDirectory(baseExtractPath);
+                if (!Directory.Exists(extractPath)) {
+                    Directory.CreateDirectory(extractPath);
                 }
 
                 // Download do arquivo ZIP
@@ -224,7 +223,7 @@ namespace MuServerInstall
                     ProgressBar.Value = 20;
                 });
 
-                ZipFile.ExtractToDirectory(filePath, baseExtractPath);
+                ZipFile.ExtractToDirectory(filePath, extractPath);
 
                 // Restaurar o banco de dados usando o backup
                 Dispatcher.Invoke(() => {
@@ -426,10 +425,9 @@ namespace MuServerInstall
 
         private void CreateODBC() {
             string registryKeyPath = @"SOFTWARE\Wow6432Node\ODBC\ODBC.INI";
-            string odbcName = dbName;
 
             using (RegistryKey odbcKey = Registry.LocalMachine.CreateSubKey(registryKeyPath)) {
-                using (RegistryKey dataSourceKey = odbcKey.CreateSubKey(odbcName)) {
+                using (RegistryKey dataSourceKey = odbcKey.CreateSubKey(dbName)) {
                     dataSourceKey.SetValue("Driver", @"C:\WINDOWS\system32\SQLSRV32.dll");
                     dataSourceKey.SetValue("Description", dbName);
                     dataSourceKey.SetValue("Server", "(local)");
